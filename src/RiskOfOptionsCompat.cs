@@ -24,11 +24,11 @@ namespace ShowForgiveMeTimer
                 "Uma barra vertical para cada boneco do Forgive Me Please (máximo de 3), " +
                 "acima do ícone do equipamento (Q), com os segundos até ele sumir e " +
                 "liberar a vaga para lançar outro. Ligue a Prévia para ajustar a posição.",
-                Plugin.ModGuid, Plugin.ModName);
+                Plugin.Guid, Plugin.Name);
 
             // The icon is optional: it is skipped when the resource is absent or does not decode.
             if (LoadIcon() is Sprite icon)
-                ModSettingsManager.SetModIcon(icon, Plugin.ModGuid, Plugin.ModName);
+                ModSettingsManager.SetModIcon(icon, Plugin.Guid, Plugin.Name);
 
             // Floats -> sliders, with the value spelled out as text.
             Step(s.HeightCm, 1f, 10f, 0.1f, "{0:0.0} cm");
@@ -40,8 +40,8 @@ namespace ShowForgiveMeTimer
             Step(s.Opacity, 0.2f, 1f, 0.05f, "{0:0%}");
             Step(s.TextSize, 0.5f, 2f, 0.05f, "{0:0%}");
 
-            ModSettingsManager.AddOption(new CheckBoxOption(s.ShowTenths), Plugin.ModGuid, Plugin.ModName);
-            ModSettingsManager.AddOption(new CheckBoxOption(s.Preview), Plugin.ModGuid, Plugin.ModName);
+            ModSettingsManager.AddOption(new CheckBoxOption(s.ShowTenths), Plugin.Guid, Plugin.Name);
+            ModSettingsManager.AddOption(new CheckBoxOption(s.Preview), Plugin.Guid, Plugin.Name);
         }
 
         private static void Step(ConfigEntry<float> entry, float min, float max,
@@ -53,7 +53,7 @@ namespace ShowForgiveMeTimer
             cfg.increment = increment;
             cfg.FormatString = format;
             ModSettingsManager.AddOption(new StepSliderOption(entry, cfg),
-                Plugin.ModGuid, Plugin.ModName);
+                Plugin.Guid, Plugin.Name);
         }
 
         // Loads the embedded icon.png as a sprite, or null if it is missing or unreadable.
