@@ -39,6 +39,7 @@ namespace ShowForgiveMeTimer.Example
         {
             Time.time = Time.fixedTime = Time.unscaledTime = 0f;
             Time.fixedDeltaTime = 0.02f;
+            Screen.dpi = 0f;
 
             // BepInEx's part: the options mod is loaded or not, then this plug-in.
             Chainloader.PluginInfos.Remove("com.rune580.riskofoptions");
