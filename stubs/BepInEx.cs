@@ -70,12 +70,12 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
+        private readonly string sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            this.sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
@@ -83,7 +83,7 @@ namespace BepInEx.Logging
 
         private void Log(string level, object data)
         {
-            Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
+            Console.WriteLine("[" + level.PadRight(7) + ":" + sourceName + "] " + data);
         }
     }
 }

@@ -41,15 +41,8 @@ namespace UnityEngine
 
         public static void Destroy(Object obj)
         {
-            if (obj is GameObject go)
-            {
-                go.Kill();
-            }
-            else if (obj is Component c && c)
-            {
-                c.gameObject.components.Remove(c);
-                c.Kill(c.gameObject.activeInHierarchy);
-            }
+            // Only GameObjects are ever destroyed here, each with its components and children.
+            (obj as GameObject)?.Kill();
         }
 
         /// <summary>Every live object of type T on an active GameObject, as Unity finds them.</summary>

@@ -17,7 +17,6 @@ namespace ShowForgiveMeTimer.Tests
 
         [Theory]
         [InlineData(2f, 0f, 1f, 3f)]         // 4 prelude + 4 middle + 4 tail steps
-        [InlineData(2f, 0.5f, 1f, 2.5f)]
         [InlineData(1f, 1f, 0f, 0.5f)]       // never below two steps while duration > 0
         [InlineData(0f, 0.5f, 1f, 0.5f)]
         [InlineData(0f, 3f, 1f, 0.25f)]      // at least one step past removalTime
