@@ -29,7 +29,6 @@ namespace BepInEx
     {
         public enum DependencyFlags
         {
-            HardDependency = 1,
             SoftDependency = 2
         }
 
