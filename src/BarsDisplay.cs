@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using RoR2;
-using RoR2.Projectile;
 using RoR2.UI;
 using TMPro;
 using UnityEngine;
