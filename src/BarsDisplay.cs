@@ -336,11 +336,10 @@ namespace ShowForgiveMeTimer
 
             // Screen pixels -> this canvas' local units.
             RectTransform parentRect = (RectTransform)panel.parent;
-            Camera uiCam = canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : cam;
             Vector2 la;
             Vector2 lb;
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(parentRect, a, uiCam, out la);
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(parentRect, b, uiCam, out lb);
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(parentRect, a, cam, out la);
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(parentRect, b, cam, out lb);
 
             // The pivot is zero and the anchors are centered, so localPosition places the panel's
             // bottom-left corner at la. This holds only while the panel is a direct child of

@@ -39,9 +39,8 @@ namespace ShowForgiveMeTimer
         public static float Remaining(float duration, float fixedAge, float removalTime,
             float fixedDeltaTime)
         {
-            float dt = fixedDeltaTime;
             // Written as negations so that a NaN step also falls back.
-            if (!(dt > 0.0005f) || !(dt <= 0.5f))
+            if (!(fixedDeltaTime > 0.0005f) || !(fixedDeltaTime <= 0.5f))
                 return Remaining(duration, fixedAge, removalTime);
 
             float removal = Math.Max(0f, removalTime);
@@ -51,19 +50,18 @@ namespace ShowForgiveMeTimer
             {
                 int lived = (int)Math.Ceiling(duration);
 
-                int prelude = StepsUntil(age, 1f, dt);
+                int prelude = StepsUntil(age, 1f, fixedDeltaTime);
                 // The first second is covered by the prelude, so a duration up to 1 adds no middle
                 // steps.
-                int middle = (lived - 1) * StepsUntil(0f, 1f, dt);
+                int middle = (lived - 1) * StepsUntil(0f, 1f, fixedDeltaTime);
                 // StepsUntil returns at least 1, so with duration > 0 the result is never below
                 // two steps, even when removal is 0.
-                int tail = StepsUntil(0f, removal, dt);
-                return (prelude + middle + tail) * dt;
+                int tail = StepsUntil(0f, removal, fixedDeltaTime);
+                return (prelude + middle + tail) * fixedDeltaTime;
             }
 
             // This is at least one step, even when age has already passed removal.
-            int bounded = StepsUntil(age, removal, dt);
-            return bounded * dt;
+            return StepsUntil(age, removal, fixedDeltaTime) * fixedDeltaTime;
         }
 
         // FixedUpdate steps until the counter reaches `target`,
