@@ -8,7 +8,7 @@ using UnityEngine;
 namespace ShowForgiveMeTimer
 {
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(RiskOfOptionsCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "com.evleno.showforgivemetimer";
@@ -37,7 +37,7 @@ namespace ShowForgiveMeTimer
 
             // The options mod is a soft dependency, so its compat code runs only when the mod is
             // loaded.
-            if (Chainloader.PluginInfos.ContainsKey("com.rune580.riskofoptions"))
+            if (Chainloader.PluginInfos.ContainsKey(RiskOfOptionsCompat.Guid))
             {
                 try
                 {
