@@ -331,29 +331,30 @@ namespace ShowForgiveMeTimer
 
             float centerX = (iconLeft + iconRight) * 0.5f + hOffset;
 
-            Vector2 a = new Vector2(centerX - width * 0.5f, iconTop + gap);
-            Vector2 b = new Vector2(centerX + width * 0.5f, iconTop + gap + barHeight + fontPx);
+            Vector2 screenMin = new Vector2(centerX - width * 0.5f, iconTop + gap);
+            Vector2 screenMax = new Vector2(centerX + width * 0.5f, iconTop + gap + barHeight + fontPx);
 
             // Screen pixels -> this canvas' local units.
             RectTransform parentRect = (RectTransform)panel.parent;
-            Vector2 la;
-            Vector2 lb;
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(parentRect, a, cam, out la);
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(parentRect, b, cam, out lb);
+            Vector2 localMin;
+            Vector2 localMax;
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(parentRect, screenMin, cam, out localMin);
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(parentRect, screenMax, cam, out localMax);
 
             // The pivot is zero and the anchors are centered, so localPosition places the panel's
-            // bottom-left corner at la. This holds only while the panel is a direct child of
+            // bottom-left corner at localMin. This holds only while the panel is a direct child of
             // parentRect, as BuildPanel makes it.
-            panel.localPosition = new Vector3(la.x, la.y, 0f);
-            panel.sizeDelta = new Vector2(Mathf.Max(1f, lb.x - la.x), Mathf.Max(1f, lb.y - la.y));
+            panel.localPosition = new Vector3(localMin.x, localMin.y, 0f);
+            panel.sizeDelta = new Vector2(Mathf.Max(1f, localMax.x - localMin.x),
+                Mathf.Max(1f, localMax.y - localMin.y));
             // Canvas units per screen pixel, used for pad and font sizes. For example, a canvas
             // scaled by 2 maps 100 screen px to 50 local units, so canvasScale is 0.5.
-            float canvasScale = (lb.x - la.x) / Mathf.Max(1f, (b.x - a.x));
+            float canvasScale = (localMax.x - localMin.x) / Mathf.Max(1f, (screenMax.x - screenMin.x));
 
             // Where the number's band starts, as a fraction of each column.
             float labelStart = barHeight / (barHeight + fontPx);
 
-            float bh = Mathf.Clamp01(s.BarThickness.Value);
+            float thickness = Mathf.Clamp01(s.BarThickness.Value);
             // The padding is at least one screen pixel, so the frame border never vanishes. For
             // slotWidth 19.2, Round(1.152) = 1.
             float pad = Mathf.Max(1f, Mathf.Round(slotWidth * 0.06f)) * canvasScale;
@@ -368,9 +369,10 @@ namespace ShowForgiveMeTimer
                 col.RootRect.anchorMax = new Vector2((i + 1) / (float)Slots, 1f);
 
                 // Bar: centered in the column, below the number's band.
-                col.Bar.anchorMin = new Vector2((1f - bh) * 0.5f, 0f);
-                // With bh 0.5 the bar spans 0.25 to 0.75 of the column width, always centered.
-                col.Bar.anchorMax = new Vector2((1f + bh) * 0.5f, labelStart);
+                col.Bar.anchorMin = new Vector2((1f - thickness) * 0.5f, 0f);
+                // With thickness 0.5 the bar spans 0.25 to 0.75 of the column width, always
+                // centered.
+                col.Bar.anchorMax = new Vector2((1f + thickness) * 0.5f, labelStart);
 
                 col.Inner.offsetMin = new Vector2(pad, pad);
                 col.Inner.offsetMax = new Vector2(-pad, -pad);
